@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Mono.Cecil;
-using NoPopUpsInMyValheim;
 using Xunit;
 
 namespace NoPopUpsInMyValheim.Tests;
