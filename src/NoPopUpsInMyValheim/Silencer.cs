@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 
-namespace NoPopUpsInMyValheim
+namespace NoPopUpsInMyValheim.PrefixOnly
 {
     internal sealed class Target
     {
