@@ -63,10 +63,7 @@ namespace NoPopUpsInMyValheim.PrefixOnly
                 "config reset prompt"),
         };
 
-        /// <summary>
-        /// The Harmony ID is the same string as ModGUID.
-        /// </summary>
-        private static readonly Harmony HarmonyInstance = new Harmony("MibeTor.NoPopUpsInMyValheim");
+        private static readonly Harmony HarmonyInstance = new Harmony(NoPopUpsInMyValheimPlugin.ModGUID);
 
         private static readonly HarmonyMethod SkipPrefix =
             new HarmonyMethod(AccessTools.DeclaredMethod(typeof(Silencer), nameof(Skip)));
