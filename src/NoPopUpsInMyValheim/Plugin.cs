@@ -60,7 +60,7 @@ internal sealed class Target
         TypeName = typeName;
         MethodName = methodName;
         Description = description;
-        this.Mechanism = mechanism;
+        Mechanism = mechanism;
         Prefix = prefix;
     }
 }
@@ -159,7 +159,7 @@ internal static class Silencer
             try
             {
                 // This overload returns null for an unknown name instead of throwing.
-                System.Type type = assembly.GetType(target.TypeName);
+                Type type = assembly.GetType(target.TypeName);
                 if (type == null)
                 {
                     continue;
@@ -200,7 +200,7 @@ internal static class Silencer
         if (method.ReturnType != typeof(void))
         {
             // A method with a return value cannot simply be emptied.
-            throw new System.NotSupportedException(method.Name + " returns " + method.ReturnType.Name +
+            throw new NotSupportedException(method.Name + " returns " + method.ReturnType.Name +
                 ", only a void method can be emptied");
         }
 
